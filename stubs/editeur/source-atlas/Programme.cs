@@ -1,0 +1,2 @@
+// Atlas, application d'exemple du serveur de remplacement (stubs/editeur).
+System.Console.WriteLine("Atlas");
