@@ -326,8 +326,8 @@ public sealed class ServiceApplications
             {
                 avancement(new Progression(app.Id, 100, "Mise de côté de la version précédente…"));
                 Directory.CreateDirectory(dossierAncien);
-                // Only the main executable is moved here. Other files stay and are overwritten by
-                // the extraction, except locked ones, which Extraire moves into this same folder.
+                // Only the main executable is moved here. Other files stay, and Extraire copies each
+                // one it overwrites into this same folder first, or moves it there when locked.
                 MettreDeCote(Path.Combine(dossierCible, app.Exe), dossierCible, dossierAncien);
             }
 
@@ -549,6 +549,13 @@ public sealed class ServiceApplications
 
             try
             {
+                // Lors d'une mise à jour, le fichier remplacé rejoint la version écartée.
+                if (dossierAncien is not null && File.Exists(destination))
+                {
+                    string copie = Path.Combine(dossierAncien, Path.GetRelativePath(dossierComplet, destination));
+                    Directory.CreateDirectory(Path.GetDirectoryName(copie)!);
+                    File.Copy(destination, copie, overwrite: true);
+                }
                 entree.ExtractToFile(destination, overwrite: true);
             }
             catch (IOException) when (dossierAncien is not null)
@@ -623,9 +630,9 @@ public sealed class ServiceApplications
         if (!Directory.Exists(app.Chemin))
             throw new InvalidOperationException("Le dossier de cette application est introuvable.");
 
-        // app.Exe is a full path, and only its file name is passed because FichierVerrouille
-        // combines it with the folder.
-        if (FichierVerrouille(app.Chemin, Path.GetFileName(app.Exe)) is not null)
+        // app.Exe is a full path, and its path relative to the folder is passed because
+        // FichierVerrouille combines it with the folder.
+        if (FichierVerrouille(app.Chemin, Path.GetRelativePath(app.Chemin, app.Exe)) is not null)
             throw new InvalidOperationException(
                 app.Nom + " est en cours d'exécution. Fermez l'application avant de la désinstaller.");
 

@@ -29,12 +29,13 @@ public sealed class ServiceSauvegarde
         var racine = app.Chemin;
         var date = DateInstallation(app.Chemin);
         // Scanning stops at six levels deep, and folders that can't be read are skipped instead of
-        // failing the whole listing.
+        // failing the whole listing. Hidden and system files are data too.
         var options = new EnumerationOptions
         {
             RecurseSubdirectories = true,
             MaxRecursionDepth = 6,
             IgnoreInaccessible = true,
+            AttributesToSkip = 0,
         };
 
         foreach (var fichier in Directory.EnumerateFiles(racine, "*", options))

@@ -59,14 +59,15 @@ public class ApplicationsTests : TestMagasin
     [Fact]
     public async Task RevientAUneVersionPrecedente()
     {
-        await Installer(Notes("1.0.0", ("Notes.exe", "v1")));
-        await Installer(Notes("1.1.0", ("Notes.exe", "v2")));
+        await Installer(Notes("1.0.0", ("Notes.exe", "v1"), ("bin/calcul.dll", "l1")));
+        await Installer(Notes("1.1.0", ("Notes.exe", "v2"), ("bin/calcul.dll", "l2")));
 
         Applications.RevenirA(Installee("Notes"), "1.0.0");
 
         var app = Installee("Notes");
         Assert.Equal("1.0.0", app.Version);
         Assert.Equal("v1", File.ReadAllText(app.Exe));
+        Assert.Equal("l1", File.ReadAllText(Path.Combine(DossierNotes, "bin", "calcul.dll")));
         Assert.Equal("v2", File.ReadAllText(Path.Combine(Chemins.Ancien, "Notes", "1.1.0", "Notes.exe")));
         Assert.Throws<InvalidOperationException>(() => Applications.RevenirA(app, "0.1.0"));
     }
